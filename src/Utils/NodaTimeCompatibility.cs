@@ -37,6 +37,10 @@ public static class NodaTimeCompatibility
         {
             if (_configured) return;
 
+            // Dapper calls a handler's SetValue only for types outside its built-in type map.
+            foreach (Type tipo in new[] { typeof(DateTime), typeof(TimeSpan), typeof(DateOnly), typeof(TimeOnly) })
+                SqlMapper.RemoveTypeMap(tipo);
+
             // --- DB → Modelo: columnas timestamptz/timestamp (DateTime) → NodaTime ---
             SqlMapper.AddTypeHandler(new InstantToDateTimeHandler());
             SqlMapper.AddTypeHandler(new NullableInstantToDateTimeHandler());

@@ -36,6 +36,10 @@ public static class NpgsqlDateTimeCompatibility
         {
             if (_configured) return;
 
+            // Dapper calls a handler's SetValue only for types outside its built-in type map.
+            foreach (Type tipo in new[] { typeof(DateTime), typeof(TimeSpan), typeof(DateOnly), typeof(TimeOnly) })
+                SqlMapper.RemoveTypeMap(tipo);
+
             // --- DB → Modelo: DateTime (timestamptz/timestamp) → DateTime ---
             SqlMapper.AddTypeHandler(new DateOnlyToDateTimeHandler());
             SqlMapper.AddTypeHandler(new DateOnlyToNullableDateTimeHandler());
