@@ -41,8 +41,8 @@ namespace MelraRio.Utils;
 ///   </item>
 ///   <item>
 ///     <description>
-///     DateOnly/TimeOnly/TimeSpan → literal (fecha / hora / intervalo "c") de formato
-///     invariante.
+///     DateOnly/TimeOnly/TimeSpan → literal (fecha / hora / intervalo "D days hh:mm:ss.fffffff",
+///     con el signo en cada campo) de formato invariante.
 ///     </description>
 ///   </item>
 ///   <item>
@@ -53,7 +53,7 @@ namespace MelraRio.Utils;
 ///   <item>
 ///     <description>
 ///     NodaTime Instant/LocalDateTime/LocalDate/LocalTime/OffsetDateTime/ZonedDateTime
-///     → patrón ISO invariante de NodaTime; Duration → intervalo "c".
+///     → patrón ISO invariante de NodaTime; Duration → intervalo como TimeSpan.
 ///     </description>
 ///   </item>
 ///   <item>
@@ -112,7 +112,7 @@ public static class SqlLiteralFormatter
             DateTime dt => FormatDateTime(dt),
             DateOnly dateOnly => $"'{dateOnly.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}'",
             TimeOnly timeOnly => $"'{timeOnly.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture)}'",
-            TimeSpan timeSpan  => $"'{timeSpan.ToString("c", CultureInfo.InvariantCulture)}'",
+            TimeSpan timeSpan  => FormatInterval(timeSpan),
             DateTimeOffset dto => $"'{dto.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz", CultureInfo.InvariantCulture)}'",
             
             // NodaTime.
@@ -122,7 +122,7 @@ public static class SqlLiteralFormatter
             LocalTime lt => $"'{LocalTimeIso.Format(lt)}'",
             OffsetDateTime odt => $"'{OffsetDateTimeIso.Format(odt)}'",
             ZonedDateTime zdt => $"'{OffsetDateTimeIso.Format(zdt.ToOffsetDateTime())}'",
-            Duration dur => $"'{dur.ToTimeSpan().ToString("c", CultureInfo.InvariantCulture)}'",
+            Duration dur => FormatInterval(dur.ToTimeSpan()),
 
             // JSON / diccionarios → jsonb explícito.
             JToken token => FormatJsonb(token),
@@ -151,6 +151,14 @@ public static class SqlLiteralFormatter
             _ => "'" + dt.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "'"
         };
     }
+
+    /// <summary>
+    /// Days apart and the sign on each field, as PostgreSQL reads '-1 days -02:03:04'; it misreads
+    /// .NET's "c" form, where '1.02:03:04' becomes 1 day 03:32:48.
+    /// </summary>
+    private static string FormatInterval(TimeSpan ts)
+        => $"'{ts.Days.ToString(CultureInfo.InvariantCulture)} days {(ts < TimeSpan.Zero ? "-" : "")}" +
+           $"{ts.ToString(@"hh\:mm\:ss\.fffffff", CultureInfo.InvariantCulture)}'";
 
     // Patrones ISO invariantes de NodaTime.
     private static readonly InstantPattern InstantIso = InstantPattern.ExtendedIso;
