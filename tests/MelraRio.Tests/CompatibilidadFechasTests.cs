@@ -72,10 +72,12 @@ public class CompatibilidadFechasTests
     {
         SqlMapper.ResetTypeHandlers();
         NodaTimeCompatibility.EnableDateTimeCompatibility();
-        var constructor = new NpgsqlDataSourceBuilder(BaseDePruebas.Servidor);
+        // The handlers write every DateTime as an Instant, which a timestamp column reads in the session's zone.
+        var constructor = new NpgsqlDataSourceBuilder(BaseDePruebas.Servidor + ";Timezone=UTC");
         constructor.UseNodaTime();
         await using var fuente = constructor.Build();
 
         Assert.Equal(Esperada, await IdaYVueltaAsync(fuente, Esperada));
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => IdaYVueltaAsync(fuente, Esperada with { Duracion = TimeSpan.FromHours(24) }));
     }
 }
