@@ -339,11 +339,14 @@ public sealed class PgRlsValidadorArranque
 
             foreach (Match aparicion in PatronCurrentSetting.Matches(expresion))
             {
+                // The unsafe cast applies to the call's own result, so it runs before any nullif
+                // around the call and that nullif does not protect it.
+                var castInseguro = TieneCastInseguro(expresion, aparicion);
                 yield return new Aparicion(
                     politica.Nombre,
                     aparicion.Groups["clave"].Value,
-                    TieneCastInseguro(expresion, aparicion),
-                    EstaDentroDeNullif(expresion, aparicion.Index));
+                    castInseguro,
+                    !castInseguro && EstaDentroDeNullif(expresion, aparicion.Index));
             }
         }
     }
