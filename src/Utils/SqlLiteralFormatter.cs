@@ -96,7 +96,7 @@ public static class SqlLiteralFormatter
         if (valor is null or DBNull) return "NULL";
 
         // Numbers, booleans and enums are emitted unquoted; every other arm produces a quoted
-        // literal.
+        // literal, as do NaN and the infinities, which PostgreSQL only reads quoted.
         return valor switch
         {
             true => "true",
@@ -104,8 +104,8 @@ public static class SqlLiteralFormatter
             // Numéricos enteros: formato invariante.
             int or long or short or byte or sbyte or uint or ulong or ushort => Convert.ToString(valor, CultureInfo.InvariantCulture)!,
             decimal d => d.ToString(CultureInfo.InvariantCulture),
-            float f => f.ToString("R", CultureInfo.InvariantCulture),
-            double dd => dd.ToString("R", CultureInfo.InvariantCulture),
+            float f => float.IsFinite(f) ? f.ToString("R", CultureInfo.InvariantCulture) : $"'{f.ToString("R", CultureInfo.InvariantCulture)}'",
+            double dd => double.IsFinite(dd) ? dd.ToString("R", CultureInfo.InvariantCulture) : $"'{dd.ToString("R", CultureInfo.InvariantCulture)}'",
             Enum e => Convert.ToInt64(e, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture),
             Guid g => $"'{g:D}'",
             byte[] bytes => $"'\\x{Convert.ToHexString(bytes)}'",
