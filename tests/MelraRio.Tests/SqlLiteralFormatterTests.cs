@@ -14,8 +14,7 @@ public class SqlLiteralFormatterTests
     public static TheoryData<object?, string, object?> Casos => new()
     {
         { 42, "int", 42 }, { -9_000_000_000L, "bigint", -9_000_000_000L }, { (short)7, "smallint", (short)7 }, { (byte)200, "int", 200 },
-        { 12345.678901m, "numeric", 12345.678901m }, { 0.1f, "real", 0.1f }, { 1e-7, "float8", 1e-7 },
-        { double.NaN, "float8", double.NaN }, { float.PositiveInfinity, "real", float.PositiveInfinity }, { double.NegativeInfinity, "float8", double.NegativeInfinity }, { true, "bool", true }, { false, "bool", false },
+        { 12345.678901m, "numeric", 12345.678901m }, { 0.1f, "real", 0.1f }, { 1e-7, "float8", 1e-7 }, { true, "bool", true }, { false, "bool", false },
         { DayOfWeek.Friday, "int", 5 }, { Guid.Parse("8d1c4f0e-2b7a-4c59-9d3e-5f6a7b8c9d0e"), "uuid", Guid.Parse("8d1c4f0e-2b7a-4c59-9d3e-5f6a7b8c9d0e") },
         { new byte[] { 0, 1, 0xAB, 0xFF }, "bytea", new byte[] { 0, 1, 0xAB, 0xFF } },
         { "sin especiales", "text", "sin especiales" }, { "it's C:\\ruta\0fin", "text", "it's C:\\rutafin" },

@@ -50,7 +50,7 @@ public class ValidadorArranqueTests
             case "sin_nullif":
                 await db.EjecutarAsync($"""
                     create table casteo (tenant_id int); alter table casteo enable row level security; alter table casteo force row level security;
-                    create policy casteo_p on casteo using (tenant_id = nullif(current_setting('app.tenant_id', true)::int, 0));
+                    create policy casteo_p on casteo using (tenant_id = current_setting('app.tenant_id', true)::int);
                     grant select on casteo to {db.Rol};
                     """);
                 nivel = (o, n) => o.PoliticasSinNullif = n;
