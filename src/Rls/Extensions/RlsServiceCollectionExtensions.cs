@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 namespace MelraRio.Rls.Extensions;
 
 /// <summary>
-/// Registro de las piezas RLS en <c>IServiceCollection</c> (pieza 6 de la spec).
+/// Registro de las piezas RLS en <c>IServiceCollection</c>.
 ///
 /// El paquete se usa normalmente con inyección de dependencias, así que exponer solo un
 /// constructor de <see cref="Repository.BaseRepository"/> obligaba al consumidor a construirlo a
