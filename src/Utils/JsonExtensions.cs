@@ -93,8 +93,8 @@ public static class JsonExtensions
     public static bool HasPath(this JToken token, string path)
     {
         // An explicit JSON null counts the same as an absent path.
-        var token2 = token.GetPathToken(path);
-        return token2 != null && token2.Type != JTokenType.Null;
+        var encontrado = token.GetPathToken(path);
+        return encontrado != null && encontrado.Type != JTokenType.Null;
     }
 
     #endregion
